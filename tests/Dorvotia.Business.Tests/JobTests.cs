@@ -147,7 +147,7 @@ namespace Dorvotia.Business.Tests
             Assert.True((bool)await client.Request("enableAdGuard"));
             Assert.True((bool)(await client.Request("getAdGuardStatus"))["isInitialized"]);
 
-            await client.ConnectAsync("US", "UDP");
+            Assert.Equal("established", (string)(await client.ConnectAsync("US", "UDP"))["AdGuardStatus"]);
             Assert.Equal("established", (string)(await client.Request("getAdGuardStatus"))["status"]);
 
             Assert.True((bool)await client.Request("disableAdGuard"));

@@ -1178,7 +1178,12 @@ namespace MineLix.Business
                 LastPacketUpdate = currentStatus.LastPacketUpdate,
                 IsInitialized = currentStatus.IsInitialized,
                 AllowLocalNetworkTraffic = currentStatus.AllowLocalNetworkTraffic,
-                EnhancedConnectivityEnabled = currentStatus.EnhancedConnectivityEnabled
+                EnhancedConnectivityEnabled = currentStatus.EnhancedConnectivityEnabled,
+                AdGuardEnabled = currentStatus.AdGuardEnabled,
+                AdGuardStatus = currentStatus.AdGuardStatus,
+                AdGuardBlockedAds = currentStatus.AdGuardBlockedAds,
+                AdGuardBlockedTrackers = currentStatus.AdGuardBlockedTrackers,
+                AdGuardPreferenceEnabled = currentStatus.AdGuardPreferenceEnabled
             };
         }
 
