@@ -65,6 +65,15 @@ namespace MineLix.Business
                         continue;
                     }
 
+                    // Only this machine's pages may talk to the service; a client that is not a browser sends no Origin
+                    var origin = context.Request.Headers["Origin"];
+                    if (origin != null && !(Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback))
+                    {
+                        context.Response.StatusCode = 403;
+                        context.Response.Close();
+                        continue;
+                    }
+
                     var webSocketContext = await context.AcceptWebSocketAsync(null);
                     Console.WriteLine("[VPNService] Client connected");
                     _ = HandleClientAsync(webSocketContext.WebSocket);

@@ -17,6 +17,14 @@ namespace Dorvotia.Business.Tests
             await using var client = await ServiceClient.StartAsync();
             Assert.Equal("disconnected", (string)(await client.Request("getStatus"))["State"]);
 
+            // A page of this machine may connect, a foreign site's page may not
+            using var local = new ClientWebSocket();
+            local.Options.SetRequestHeader("Origin", "http://localhost:3000");
+            await local.ConnectAsync(ServiceClient.Address(client.Port), default);
+            using var foreign = new ClientWebSocket();
+            foreign.Options.SetRequestHeader("Origin", "https://evil.example");
+            await Assert.ThrowsAnyAsync<WebSocketException>(() => foreign.ConnectAsync(ServiceClient.Address(client.Port), default));
+
             client.Service.Stop();
             using var late = new ClientWebSocket();
             await Assert.ThrowsAnyAsync<WebSocketException>(() => late.ConnectAsync(ServiceClient.Address(client.Port), default));
