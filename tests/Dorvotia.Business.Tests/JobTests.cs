@@ -157,10 +157,14 @@ namespace Dorvotia.Business.Tests
 
             Assert.Equal("established", (string)(await client.ConnectAsync("US", "UDP"))["AdGuardStatus"]);
             Assert.Equal("established", (string)(await client.Request("getAdGuardStatus"))["status"]);
-
-            Assert.True((bool)await client.Request("disableAdGuard"));
+            await client.Request("enableLocalLanAccess");
             await client.Push("status", s => (string)s["State"] == "disconnected");
             await client.Push("status", s => (string)s["State"] == "connected");
+
+            // The reconnect without ad blocking keeps Local LAN Access
+            Assert.True((bool)await client.Request("disableAdGuard"));
+            await client.Push("status", s => (string)s["State"] == "disconnected");
+            Assert.True((bool)(await client.Push("status", s => (string)s["State"] == "connected"))["IsAllowLocalNetworkTrafficRequested"]);
             var adGuard = await client.Request("getAdGuardStatus");
             Assert.False((bool)adGuard["enabled"]);
             Assert.Equal("disconnected", (string)adGuard["status"]);

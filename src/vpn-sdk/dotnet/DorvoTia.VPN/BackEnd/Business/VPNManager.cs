@@ -1344,6 +1344,7 @@ namespace MineLix.Business
                 {
                     Country = currentStatus.Country,
                     Protocol = currentStatus.CurrentProtocol,
+                    AllowLocalNetworkTraffic = currentStatus.AllowLocalNetworkTraffic, // Keep the Local LAN Access setting
                     AdGuardEnabled = true
                 };
 
@@ -1392,6 +1393,7 @@ namespace MineLix.Business
                 {
                     Country = currentStatus.Country,
                     Protocol = currentStatus.CurrentProtocol,
+                    AllowLocalNetworkTraffic = currentStatus.AllowLocalNetworkTraffic, // Keep the Local LAN Access setting
                     AdGuardEnabled = false
                 };
 
