@@ -161,9 +161,9 @@ namespace Dorvotia.Business.Tests
             await client.Push("status", s => (string)s["State"] == "disconnected");
             await client.Push("status", s => (string)s["State"] == "connected");
 
-            // The reconnect without ad blocking keeps Local LAN Access
+            // The reconnect without ad blocking shows the shield down, and keeps Local LAN Access
             Assert.True((bool)await client.Request("disableAdGuard"));
-            await client.Push("status", s => (string)s["State"] == "disconnected");
+            await client.Push("status", s => (string)s["State"] == "disconnected" && (string)s["AdGuardStatus"] == "disconnected");
             Assert.True((bool)(await client.Push("status", s => (string)s["State"] == "connected"))["IsAllowLocalNetworkTrafficRequested"]);
             var adGuard = await client.Request("getAdGuardStatus");
             Assert.False((bool)adGuard["enabled"]);

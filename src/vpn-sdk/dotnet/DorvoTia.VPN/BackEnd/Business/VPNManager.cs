@@ -33,6 +33,7 @@ namespace MineLix.Business
         
         // Performance management - prevent spam and duplicate events
         private string lastStatusState = "";
+        private string lastStatusJson = "";
         private DateTime lastStatusUpdate = DateTime.MinValue;
         private readonly TimeSpan statusUpdateThrottle = TimeSpan.FromMilliseconds(100);
         
@@ -1210,17 +1211,20 @@ namespace MineLix.Business
         private void NotifyStatusUpdate()
         {
             var now = DateTime.Now;
+            var status = GetCurrentStatus();
+            var statusJson = JsonConvert.SerializeObject(status);
             
-            // Throttle status updates to avoid spam, but allow state changes
-            if (currentStatus.State == lastStatusState && (now - lastStatusUpdate) < statusUpdateThrottle)
+            // Throttle status updates to avoid spam, but allow any change of state or details
+            if (statusJson == lastStatusJson && (now - lastStatusUpdate) < statusUpdateThrottle)
             {
                 return; // Skip duplicate rapid updates
             }
             
             lastStatusState = currentStatus.State;
+            lastStatusJson = statusJson;
             lastStatusUpdate = now;
             
-            statusUpdateHandler?.Invoke(GetCurrentStatus());
+            statusUpdateHandler?.Invoke(status);
         }
         
         private bool IsAtomManagerReady()
