@@ -821,7 +821,7 @@ namespace MineLix.Business
                         if (!string.IsNullOrEmpty(protocolSlug))
                         {
                             string upperProtocol = protocolSlug.ToUpperInvariant();
-                            if (upperProtocol == "IPSEC" || upperProtocol == "IPSEC")
+                            if (upperProtocol == "IPSEC")
                             {
                                 normalizedProtocolSlug = "IKEV";
                                 Console.WriteLine($"[VPNManager] Normalized protocol from '{protocolSlug}' to '{normalizedProtocolSlug}' for Dedicated IP");
