@@ -773,7 +773,7 @@ namespace MineLix.Business
             }
         }
 
-        public async Task<bool> ConnectWithDedicatedIP(System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> hosts, string dedicatedIP)
+        public async Task<bool> ConnectWithDedicatedIP(List<Dictionary<string, object>> hosts, string dedicatedIP)
         {
             try
             {
@@ -807,7 +807,7 @@ namespace MineLix.Business
 
                 // Get available protocols from SDK
                 var protocols = atomManagerInstance.GetProtocols();
-                var dedicatedDnsList = new System.Collections.Generic.List<DedicatedDNS>();
+                var dedicatedDnsList = new List<DedicatedDNS>();
                 Protocol defaultProtocol = null;
 
                 // Convert hosts data to DedicatedDNS list and find protocol
@@ -1426,7 +1426,7 @@ namespace MineLix.Business
                     isInitialized = currentStatus.AdGuardPreferenceEnabled
                 };
 
-                Console.WriteLine($"[VPNManager] AdGuard status: {Newtonsoft.Json.JsonConvert.SerializeObject(adGuardStatus)}");
+                Console.WriteLine($"[VPNManager] AdGuard status: {JsonConvert.SerializeObject(adGuardStatus)}");
                 return adGuardStatus;
             }
             catch (Exception ex)
@@ -1500,7 +1500,7 @@ namespace MineLix.Business
                     isConnected = currentStatus.State
                 };
 
-                Console.WriteLine($"[VPNManager] Local LAN Access status: {Newtonsoft.Json.JsonConvert.SerializeObject(localLanStatus)}");
+                Console.WriteLine($"[VPNManager] Local LAN Access status: {JsonConvert.SerializeObject(localLanStatus)}");
                 return localLanStatus;
             }
             catch (Exception ex)
